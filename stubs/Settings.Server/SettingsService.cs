@@ -151,7 +151,8 @@ public class SettingsService : IValuesService, IFeaturesService, IMigrationsServ
 
     public Task<GenerateMigrationResponse> GenerateMigrationAsync(GenerateMigrationRequest request) => Run(() =>
     {
-        var latest = Feature(Env(request.Environment), request.FeatureName);
+        var env = Env(request.Environment);
+        var latest = Feature(env, request.FeatureName);
         Schema(request.JsonSchema, request.FeatureName);
         var before = Properties(latest.JsonSchema);
         var after = Properties(request.JsonSchema);
@@ -160,7 +161,7 @@ public class SettingsService : IValuesService, IFeaturesService, IMigrationsServ
             .Concat(after.Where(p => before.TryGetValue(p.Key, out var type) && type != p.Value)
                 .Select(p => $"Change the type of '{p.Key}' from {before[p.Key]} to {p.Value}"))
             .ToList();
-        Env(request.Environment).Features.Add(new FeatureDto
+        env.Features.Add(new FeatureDto
         {
             Name = latest.Name, Version = latest.Version + 1, JsonSchema = request.JsonSchema
         });
