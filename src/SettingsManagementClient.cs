@@ -306,8 +306,7 @@ public class SettingsManagementClient : IDisposable
         // read.
         if (response?.IsSuccess == true && response.Feature != null)
         {
-            _logger?.LogInformation("Feature retrieved: v{Version}", response.Feature.Version
-            );
+            _logger?.LogInformation("Feature retrieved: v{Version}", response.Feature.Version);
         }
         else
         {
